@@ -7,10 +7,6 @@ using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Obnorix.Core.Catalog;
-using Obnorix.Core.Curriculum;
-using Obnorix.Core.Search;
-using Obnorix.Core.Tutor;
 
 namespace Obnorix.Core.Api;
 

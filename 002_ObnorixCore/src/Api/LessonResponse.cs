@@ -1,5 +1,3 @@
-using Obnorix.Core.Db.Models;
-
 namespace Obnorix.Core.Api;
 
 public sealed record ProgressDto(int CoveredSeconds, int? DurationSeconds, DateTimeOffset? CompletedAt);

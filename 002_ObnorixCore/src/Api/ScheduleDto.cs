@@ -1,4 +1,3 @@
-using Obnorix.Core.Policy;
 using System.Collections.Generic;
 namespace Obnorix.Core.Api
 {

@@ -18,5 +18,8 @@ namespace Obnorix.Core.Lock
         Bedtime,
         /// <summary>The default locked state: only allowed apps may run.</summary>
         Apps,
+        NotPaired,
+        PolicyInactive,
+        Locked,
     }
 }

@@ -32,6 +32,9 @@ namespace Obnorix.Core.Progress
             _last = position;
         }
 
+        /// <summary>True when Take would return something: a closed segment, or an open one that has grown.</summary>
+        public bool HasPending => _pending.Count > 0 || (_segStart is { } s && _last > s);
+
         /// <summary>Closed segments, from everything heard so far.</summary>
         public List<double[]> Take()
         {
