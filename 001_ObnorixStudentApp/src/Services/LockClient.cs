@@ -8,7 +8,7 @@ public sealed class LockClient
     /// <summary>
     /// The pipe name must match the one the service listens on.
     /// </summary>
-    private readonly PipeClient _pipe = new("MiveVia.LockService");
+    private readonly PipeClient _pipe = new(PipeWire.PipeName);
 
     public async Task<LockState?> StateAsync()
     {

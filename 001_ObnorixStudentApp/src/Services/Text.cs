@@ -37,12 +37,12 @@ public static class Text
     /// <summary>سبب القفل بالعربية، مع وقت الانتهاء عند الحاجة.</summary>
     public static string LockReason(string reason, DateTimeOffset? until) => reason switch
     {
-        "Locked" => "الجهاز مقفل — أكمل الدرس واجتز الاختبار لفتحه",
+        "Locked" or "Apps" => "الجهاز مقفل — أكمل الدرس واجتز الاختبار لفتحه",
         "Bedtime" => "وقت النوم — الجهاز مقفل حتى الصباح",
         "Unlocked" => $"مفتوح حتى {Time(until)}",
         "ParentOverride" => $"فتحه ولي الأمر حتى {Time(until)}",
         "OutsideSchedule" => "خارج وقت الدراسة — الجهاز مفتوح",
-        "PolicyInactive" => "القفل متوقف من ولي الأمر",
+        "PolicyInactive" or "NotProvisioned" => "القفل متوقف من ولي الأمر",
         _ => "الجهاز غير مربوط",
     };
 

@@ -70,4 +70,10 @@ internal static partial class VirtualDesktops
         [PreserveSig]
         int MoveWindowToDesktop(nint topLevelWindow, ref Guid desktopId);
     }
+
+    /// <summary>The shell's VirtualDesktopManager COM class.</summary>
+    [ComImport, Guid("aa509086-5ca9-4c25-8f95-589d3c07b48a")]
+    private class CVirtualDesktopManager
+    {
+    }
 }

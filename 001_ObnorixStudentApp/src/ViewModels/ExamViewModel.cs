@@ -128,7 +128,7 @@ public sealed partial class QuestionViewModel : ObservableObject
         "multiple" =>
             new(Id, null, null, OptionIds: Options.Where(o => o.IsSelected).Select(o => o.Id).ToList()),
         "fill" =>
-            new(Id, null, null, TextAnswer: NumericText.Trim()),
+            new(Id, null, null, Text: NumericText.Trim()),
         "order" =>  // the arrangement the student built — option ids, first piece to last
             new(Id, null, null, null, null, OrderItems.Select(o => o.Id).ToList(), null),
         "match" =>  // prompt id → the option picked against it

@@ -72,6 +72,9 @@ public sealed partial class LessonViewModel : ObservableObject
 
     private static readonly HashSet<string> VideoTypes = ["uploaded_video", "youtube", "vimeo"];
 
+    /// <summary>The view was opened for a lesson, not for an assigned video.</summary>
+    private bool IsLesson => _lessonId is not null;
+
     public bool HasAssets => Summary != null || KeyPoints.Count > 0 || Flashcards.Count > 0;
 
     /// <summary>
@@ -133,27 +136,25 @@ public sealed partial class LessonViewModel : ObservableObject
             // instead.
             if (_lessonId is null) return;
 
-            var response = await _main.Session.Api.GetLessonAsync(_lessonId.Value);
+            var response = await _main.Session.Api.LessonAsync(_lessonId.Value);
             var l = response.Lesson;
-            Title = l.Title;
+            Title = l.TitleAr;
             TypeLabel = Text.LessonType(l.Type);
-            CoveredSeconds = l.WatchedSeconds;
+            CoveredSeconds = response.Progress.CoveredSeconds;
             DurationSeconds = l.DurationSeconds ?? 0;
-            Completed = l.Completed;
-            IsInteractive = WatchTracker.IsInteractive(l.Type);
-            Passed = l.Passed;
-            Score = l.Score;
-            // A missing or non-positive ratio from the session state falls back to the tracker
-            // default.
-            RequiredRatio = _main.Session.State?.RequiredWatchRatio is { } r && r > 0 ? r : WatchTracker.DefaultRequiredRatio;
-            Summary = response.Summary;
-            foreach (var p in response.KeyPoints) KeyPoints.Add(p);
-            foreach (var f in response.Flashcards) Flashcards.Add(f);
+            Completed = response.Progress.CompletedAt is not null;
+            IsInteractive = response.Interactive is not null;
+            Passed = response.Interactive?.Passed ?? false;
+            Score = response.Interactive?.Score;
+            // A missing or non-positive ratio from the lesson falls back to the 0.9 default.
+            RequiredRatio = l.MinWatchRatio > 0 ? l.MinWatchRatio : 0.9;
+            Summary = response.AiAssets.Summary;
+            foreach (var p in response.AiAssets.KeyPoints) KeyPoints.Add(p);
+            foreach (var f in response.AiAssets.Flashcards) Flashcards.Add(f);
             // Raised by hand because the asset collections change without a property setter.
             OnPropertyChanged(nameof(HasAssets));
-            Source = await BuildSourceAsync(l, response.Video);
-            Exam = l.Exam;
-            _tracker.Load(l.WatchSegments);
+            Source = await BuildSourceAsync(l, response.ExternalVideo, response.Interactive);
+            Exam = response.Exam;
             // The reading clock only runs for the player kind; other kinds are tracked through the
             // player page's reports or not at all.
             if (Source?.Kind == ContentKind.Player) _readingClock.Start();
@@ -175,8 +176,11 @@ public sealed partial class LessonViewModel : ObservableObject
         finally { Loading = false; }
     }
 
-    private async Task<ContentSource?> BuildSourceAsync(LessonDetail l, ExternalVideoDto? video)
+    private async Task<ContentSource?> BuildSourceAsync(LessonDetail l, ExternalVideoDto? video, InteractiveDto? interactive)
     {
+        // An interactive activity runs from its launch address; one not available shows why.
+        if (interactive is { Available: false }) { Error = interactive.Message ?? ""; return null; }
+        if (interactive?.LaunchUrl is { } launchUrl) return new ContentSource(ContentKind.Interactive, launchUrl, [], null);
         switch (l.Type)
         {
             case "uploaded_video":
@@ -279,13 +283,11 @@ public sealed partial class LessonViewModel : ObservableObject
         {
             // The pending segments are drained before the request returns, so if the save fails
             // they are not put back.
-            var response = await _main.Session.Api.SaveProgressAsync(_lessonId!.Value,
-                new ProgressRequest(_tracker.DrainPending(), _reportedDuration, null));
-            // Server values replace the local ones after each save; a zero or negative ratio from
-            // the server keeps the current one.
-            CoveredSeconds = response.Progress.WatchedSeconds;
-            Completed = response.Progress.Completed;
-            RequiredRatio = response.RequiredRatio > 0 ? response.RequiredRatio : RequiredRatio;
+            var response = await _main.Session.Api.RecordProgressAsync(_lessonId!.Value,
+                new ProgressRequest(_tracker.Take(), _reportedDuration));
+            // Server values replace the local ones after each save; the required ratio stays.
+            CoveredSeconds = response.Progress.CoveredSeconds;
+            Completed = response.Progress.CompletedAt is not null;
             NotifyProgress();
         }
         catch { }

@@ -99,6 +99,8 @@ public sealed partial class MainViewModel : ObservableObject
     public void OpenVideo(ExternalVideoDto video) =>
         CurrentPage = LessonViewModel.ForVideo(this, video);
 
+    public TutorViewModel CreateTutor(long lessonId) => new(Session, lessonId);
+
     public void ShowVideos() => CurrentPage = new VideosViewModel(this);
 
     public void StartExam(long examId, string title) => CurrentPage = new ExamViewModel(this, examId, title, null);
