@@ -220,15 +220,11 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
         };
     }
 
-    private static AnswerResult Grade(QuestionData q, AnswerDto? a, bool withAi)
-    {
-        bool correct = IsCorrect(q.Key, a);
-        var right = Describe(q, q.Key);
-        return new AnswerResult(q.Id, q.Body, correct, a?.OptionId, a?.Numeric,
-            q.Key.OptionId is { } id ? [id] : q.Key.OptionIds ?? [], q.Key.Numeric, q.Explanation,
-            withAi && !correct ? $"الإجابة الصحيحة هي «{right}». {q.Explanation}" : null,
-            Describe(q, a), right);
-    }
+    /// <summary>The AI explanation is not ready at hand-in; ReadAttempt adds it.</summary>
+    private static AnswerResult Grade(QuestionData q, AnswerDto? a)
+        => new(q.Id, q.Body, IsCorrect(q.Key, a), a?.OptionId, a?.Numeric,
+            q.Key.OptionId is { } id ? [id] : q.Key.OptionIds ?? [], q.Key.Numeric, q.Explanation, null,
+            Describe(q, a), Describe(q, q.Key));
 
     private IResult Submit(DeviceInfo device, long attemptId, SubmitRequest request, bool level)
     {
@@ -237,7 +233,7 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
             if (!_attempts.TryGetValue(attemptId, out var attempt) || attempt.DeviceUid != device.DeviceUid || (attempt.LevelSubject is not null) != level)
                 return Error(HttpStatusCode.NotFound, "المحاولة غير موجودة.");
             if (attempt.Result is not null) return Error(HttpStatusCode.Conflict, "سُلّمت هذه المحاولة من قبل.");
-            var answers = attempt.Exam.Questions.Select(q => Grade(q, request.Answers.FirstOrDefault(a => a.QuestionId == q.Id), withAi: false)).ToList();
+            var answers = attempt.Exam.Questions.Select(q => Grade(q, request.Answers.FirstOrDefault(a => a.QuestionId == q.Id))).ToList();
             double score = Math.Round(100.0 * answers.Count(a => a.IsCorrect == true) / Math.Max(1, answers.Count), 1);
             bool passed = score >= (attempt.Exam.PassMark ?? data.Policy.PassMark);
             attempt.Result = new ExamResult(attempt.Id, score, passed, answers);
