@@ -151,7 +151,7 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
 
     private IResult RecordProgress(long id, ProgressRequest request)
     {
-        var l = data.Lessons().Select(x => x.Lesson).FirstOrDefault(x => x.Id == id);
+        var l = data.Lesson(id);
         if (l is null) return Error(HttpStatusCode.NotFound, "الدرس غير موجود.");
         var p = Progress(id);
         lock (_gate)
@@ -290,7 +290,7 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
             {
                 var subject = data.Subjects.FirstOrDefault(x => x.Code == s.SubjectCode);
                 var item = s.ItemsDone < s.Items.Count ? s.Items[s.ItemsDone] : null;
-                var lesson = item is null ? null : data.Lessons().Select(x => x.Lesson).FirstOrDefault(l => l.Id == item.LessonId);
+                var lesson = item is null ? null : data.Lesson(item.LessonId);
                 var today = item is null || lesson is null ? null : new LevelToday(item.ItemId, item.LessonId, s.SubjectCode, lesson.TitleAr, lesson.TitleEn,
                     item.SkillNameAr, item.SkillNameEn, DateTime.Today.ToString("yyyy-MM-dd"));
                 return new LevelSubject(s.SubjectCode, subject?.NameAr ?? s.SubjectCode, subject?.NameEn ?? s.SubjectCode, s.Status,
@@ -343,7 +343,7 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
     /// <summary>Streams the sentences of the lesson's body and summary that share a word with the question.</summary>
     private async Task TutorAsync(HttpContext context, long lessonId, TutorRequestBody body)
     {
-        var lesson = data.Lessons().Select(x => x.Lesson).FirstOrDefault(l => l.Id == lessonId);
+        var lesson = data.Lesson(lessonId);
         if (lesson is null) { context.Response.StatusCode = 404; return; }
         var asked = Words.Matches(body.Message).Select(m => m.Value.ToLowerInvariant()).ToHashSet();
         var text = Tags.Replace(lesson.Body ?? "", " ") + "\n" + lesson.AiAssets.Summary;
@@ -367,7 +367,7 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
 
     private IResult PlayPage(long lessonId)
     {
-        var activity = data.Lessons().Select(x => x.Lesson).FirstOrDefault(l => l.Id == lessonId)?.Activity;
+        var activity = data.Lesson(lessonId)?.Activity;
         if (activity is null) return Results.NotFound();
         var choices = string.Concat(activity.Choices.Select((c, i) =>
             $"<button onclick=\"answer({i})\">{WebUtility.HtmlEncode(c)}</button>"));
