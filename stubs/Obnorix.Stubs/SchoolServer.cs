@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Obnorix.Core;
 using Obnorix.Core.Api;
+using Obnorix.Core.Progress;
 
 namespace Obnorix.Stubs;
 
@@ -159,7 +160,7 @@ public sealed class SchoolServer(SchoolData data, string baseUrl)
             p.Segments.AddRange(request.Segments.Where(s => s.Length >= 2));
             if (request.DurationSeconds is > 0) p.PostedDuration = request.DurationSeconds;
             var duration = l.DurationSeconds ?? p.PostedDuration;
-            var ratio = l.MinWatchRatio > 0 ? l.MinWatchRatio : 0.9;
+            var ratio = l.MinWatchRatio > 0 ? l.MinWatchRatio : WatchTracker.DefaultRequiredRatio;
             if (duration is > 0 && Covered(p.Segments) >= ratio * duration) p.CompletedAt ??= DateTimeOffset.UtcNow;
         }
         return Json(new ProgressResponse(ProgressOf(l)));

@@ -146,8 +146,8 @@ public sealed partial class LessonViewModel : ObservableObject
             IsInteractive = response.Interactive is not null;
             Passed = response.Interactive?.Passed ?? false;
             Score = response.Interactive?.Score;
-            // A missing or non-positive ratio from the lesson falls back to the 0.9 default.
-            RequiredRatio = l.MinWatchRatio > 0 ? l.MinWatchRatio : 0.9;
+            // A missing or non-positive ratio from the lesson falls back to the tracker default.
+            RequiredRatio = l.MinWatchRatio > 0 ? l.MinWatchRatio : WatchTracker.DefaultRequiredRatio;
             Summary = response.AiAssets.Summary;
             foreach (var p in response.AiAssets.KeyPoints) KeyPoints.Add(p);
             foreach (var f in response.AiAssets.Flashcards) Flashcards.Add(f);

@@ -8,6 +8,9 @@ namespace Obnorix.Core.Progress
         // A jump is never counted as watched, and forward continuity across a jump detaches.
         private const double MaxForwardStep = 3.5;
 
+        /// <summary>The share of a lesson to watch when the lesson names none.</summary>
+        public const double DefaultRequiredRatio = 0.9;
+
         /// <summary>
         /// Each entry is a closed [start, end] pair in the player's position units, waiting to be
         /// handed out by Take.

@@ -8,6 +8,5 @@ public sealed record TokenClaims(
     DateTimeOffset? NotBefore, DateTimeOffset? Expires, JsonElement Payload)
 {
     /// <summary>A string claim of the payload, or null when it is absent or not a string.</summary>
-    public string? GetString(string name)
-        => Payload.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    public string? GetString(string name) => TokenVerifier.Str(Payload, name);
 }

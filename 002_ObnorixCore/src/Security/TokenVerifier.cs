@@ -92,7 +92,7 @@ namespace Obnorix.Core.Security
             return claims;
         }
 
-        private static string? Str(JsonElement e, string name)
+        internal static string? Str(JsonElement e, string name)
             => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
         /// <summary>
