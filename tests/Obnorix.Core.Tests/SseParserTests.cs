@@ -10,6 +10,7 @@ public class SseParserTests
     [InlineData(": comment\r\ndata: z\r\n\r\n", "message=z")]
     [InlineData("data: one\n\ndata: end", "message=one|message=end")]
     [InlineData("event: lonely\n\ndata: after\n\n", "message=after")]
+    [InlineData("event: token\ndata:  word\ndata:x\n\n", "token= word\nx")]
     public async Task Parses_events(string input, string expected)
     {
         var events = new List<string>();

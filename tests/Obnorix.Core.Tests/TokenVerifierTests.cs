@@ -46,5 +46,8 @@ public class TokenVerifierTests
         Assert.Null(Verify(valid + ".x"));
         Assert.Null(Verify("!!." + parts[1] + "." + parts[2]));
         Assert.Null(Verify(parts[0] + "." + parts[1] + ".AAAA"));
+        Assert.Null(Verify("W10." + parts[1] + "." + parts[2]));            // header [] is no object
+        Assert.Null(Verify("eyJhbGciOjF9." + parts[1] + "." + parts[2]));   // {"alg":1}
+        Assert.Null(Verify(_keys.Sign(new[] { 1 })));                       // signed payload [1]
     }
 }

@@ -161,7 +161,8 @@ public sealed class ObnorixApiClient
             using var doc = JsonDocument.Parse(body);
             // Only a string "message" property replaces the reason phrase. Any other shape falls
             // back to it, and a missing reason phrase falls back to "Request failed".
-            if (doc.RootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
                 message = m.GetString()!;
         }
         catch (JsonException)

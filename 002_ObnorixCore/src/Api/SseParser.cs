@@ -42,9 +42,10 @@ public static class SseParser
             // A line with no colon is a field name with an empty value, so a bare "data" line adds
             // an empty string and a dispatched event has empty data.
             string field = colon < 0 ? line : line.Substring(0, colon);
-            // Only one space after the colon is optional in the format, but TrimStart removes
-            // every leading space, so "data:   x" yields "x".
-            string value = colon < 0 ? "" : line[(colon + 1)..].TrimStart(' ');
+            // Only one space after the colon is optional in the format and is dropped, so
+            // "data:   x" yields "  x".
+            string value = colon < 0 ? "" : line[(colon + 1)..];
+            if (value.StartsWith(' ')) value = value[1..];
             switch (field)
             {
                 case "event": eventType = value; break;

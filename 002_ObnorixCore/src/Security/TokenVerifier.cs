@@ -43,7 +43,7 @@ namespace Obnorix.Core.Security
                 header = JsonDocument.Parse(Base64Url.Decode(parts[0])).RootElement;
                 // The header must name EdDSA. Accepting any "alg" — or none — would open the classic
                 // JWT algorithm-confusion door.
-                if (!header.TryGetProperty("alg", out var alg) || alg.GetString() != "EdDSA") return null;
+                if (header.ValueKind != JsonValueKind.Object || Str(header, "alg") != "EdDSA") return null;
                 sig = Base64Url.Decode(parts[2]);
                 payloadBytes = Base64Url.Decode(parts[1]);
             }
@@ -66,6 +66,7 @@ namespace Obnorix.Core.Security
             // referenced, since the claims keep a reference to the payload.
             try { payload = JsonDocument.Parse(payloadBytes).RootElement.Clone(); }
             catch (JsonException) { return null; }
+            if (payload.ValueKind != JsonValueKind.Object) return null;
 
             var claims = new TokenClaims(
                 Str(payload, "typ") ?? "", Str(payload, "sub"), Str(payload, "dev"), Str(payload, "jti"),
