@@ -24,6 +24,7 @@ public sealed partial class LessonViewModel : ObservableObject
     private double _readingPosition;
     private int? _reportedDuration;
     private bool _flushing;
+    private readonly List<double[]> _unsaved = [];
 
     public ObservableCollection<string> KeyPoints { get; } = [];
     public ObservableCollection<Flashcard> Flashcards { get; } = [];
@@ -51,8 +52,8 @@ public sealed partial class LessonViewModel : ObservableObject
     {
         _main = main;
         _lessonId = lessonId;
-        // The reading position only advances while the view is active, so a text or player lesson
-        // left in the background still reports time but adds no new position to the tracker.
+        // The reading position only advances while the view is active, so a text, document or page
+        // lesson left in the background still reports time but adds no new position to the tracker.
         _readingClock.Tick += (_, _) => _tracker.OnTime(IsActive ? ++_readingPosition : _readingPosition, IsActive);
         _flushTimer.Tick += async (_, _) => await FlushAsync();
         _ = LoadAsync();
@@ -155,9 +156,9 @@ public sealed partial class LessonViewModel : ObservableObject
             OnPropertyChanged(nameof(HasAssets));
             Source = await BuildSourceAsync(l, response.ExternalVideo, response.Interactive);
             Exam = response.Exam;
-            // The reading clock only runs for the player kind; other kinds are tracked through the
-            // player page's reports or not at all.
-            if (Source?.Kind == ContentKind.Player) _readingClock.Start();
+            // The reading clock only runs for text, document and page lessons; video lessons are
+            // tracked through their page's reports, interactive ones by their result.
+            if (Source?.Kind is ContentKind.Html or ContentKind.Url && !VideoTypes.Contains(l.Type)) _readingClock.Start();
             _flushTimer.Start();
             Tutor = _main.CreateTutor(lessonId: l.Id);
             NotifyProgress();
@@ -274,17 +275,19 @@ public sealed partial class LessonViewModel : ObservableObject
     /// <summary>Pushes buffered progress seconds to the server.</summary>
     private async Task FlushAsync()
     {
-        // Skips when a save is already in flight, when the tracker holds nothing new, or when the
+        // Skips when a save is already in flight, when nothing is waiting to be saved, or when the
         // view is inactive, so timer ticks never overlap and a backgrounded lesson never posts
         // progress.
-        if (_flushing || !_tracker.HasPending || !IsActive) return;
+        if (_flushing || (!_tracker.HasPending && _unsaved.Count == 0) || !IsActive) return;
         _flushing = true;
         try
         {
-            // The pending segments are drained before the request returns, so if the save fails
-            // they are not put back.
+            // The drained segments stay here until a save succeeds, so a failed save sends them
+            // again with the next one.
+            _unsaved.AddRange(_tracker.Take());
             var response = await _main.Session.Api.RecordProgressAsync(_lessonId!.Value,
-                new ProgressRequest(_tracker.Take(), _reportedDuration));
+                new ProgressRequest([.. _unsaved], _reportedDuration));
+            _unsaved.Clear();
             // Server values replace the local ones after each save; the required ratio stays.
             CoveredSeconds = response.Progress.CoveredSeconds;
             Completed = response.Progress.CompletedAt is not null;

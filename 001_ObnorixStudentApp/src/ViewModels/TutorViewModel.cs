@@ -79,9 +79,9 @@ public sealed partial class TutorViewModel : ObservableObject
                     case "session":
                         // The server sends the session id once; a missing or unparsable id leaves
                         // the previous one in place.
-                        var doc = JsonDocument.Parse(ev.Data);
-                        if (doc.RootElement.TryGetProperty("session_id", out var sid) &&
-                            Guid.TryParse(sid.GetString(), out var g)) _sessionId = g;
+                        using (var doc = JsonDocument.Parse(ev.Data))
+                            if (doc.RootElement.TryGetProperty("session_id", out var sid) &&
+                                Guid.TryParse(sid.GetString(), out var g)) _sessionId = g;
                         break;
                     case "token":
                         // Each token is a JSON string literal, so escapes are decoded before the
@@ -91,9 +91,10 @@ public sealed partial class TutorViewModel : ObservableObject
                         first = false;
                         break;
                     case "error":
-                        // An error event replaces any partial text. Because first is not reset,
-                        // the no-answer text below is not applied afterwards.
+                        // An error event replaces any partial text and clears first, so the
+                        // no-answer text below is not applied afterwards.
                         answer.Text = "تعذر إكمال الإجابة. حاول مرة أخرى.";
+                        first = false;
                         break;
                 }
             }

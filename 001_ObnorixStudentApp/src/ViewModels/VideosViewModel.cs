@@ -12,6 +12,7 @@ public sealed partial class VideosViewModel : ObservableObject
     private readonly MainViewModel _main;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _load;
 
     [ObservableProperty] private SubjectDto? _subject;
     [ObservableProperty] private bool _loading;
@@ -55,7 +56,9 @@ public sealed partial class VideosViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
-        // Restarts from page one and drops earlier rows, so a subject change never mixes catalogs.
+        // Restarts from page one and drops earlier rows, and a reply still due to an earlier load
+        // is dropped, so a subject change never mixes catalogs.
+        _load++;
         _page = 1;
         Videos.Clear();
         await LoadPageAsync();
@@ -73,12 +76,14 @@ public sealed partial class VideosViewModel : ObservableObject
 
     private async Task LoadPageAsync()
     {
+        var load = _load;
         Loading = true;
         Error = "";
         try
         {
             // A null subject id asks for the catalog across all subjects.
             var catalog = await _main.Session.Api.VideosAsync(Subject?.Id, _page);
+            if (load != _load) return;
             foreach (var video in catalog.Videos.Data) Videos.Add(video);
             // The last page is taken from each response, so HasMore follows whatever the server
             // reports now.
@@ -87,6 +92,9 @@ public sealed partial class VideosViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (load != _load) return;
+            // A page that failed is not counted as loaded, so More asks for it again.
+            if (_page > 1) _page--;
             Error = Text.ErrorMessage(ex);
         }
         finally

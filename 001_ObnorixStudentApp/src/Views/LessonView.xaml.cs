@@ -115,8 +115,8 @@ public partial class LessonView : UserControl
         if (_lesson is not null) await _lesson.OnBlockedNavigationAsync(e.Uri);
     }
 
-    /// <summary>Each kind's page speaks for itself only: the video file page reports time, the
-    /// player page its video, the interactive activity its result.</summary>
+    /// <summary>Each kind's page speaks for itself only: the video file and player pages report
+    /// time, the player page its video, the interactive activity its result.</summary>
     private async void OnMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         if (_lesson is not { } lesson || _shown is not { } shown) return;
@@ -130,7 +130,7 @@ public partial class LessonView : UserControl
 
         switch (Str("type"), shown.Kind)
         {
-            case ("time", ContentKind.Html):
+            case ("time", ContentKind.Html or ContentKind.Player):
                 lesson.OnPlayerTime(Num("t") ?? 0, Flag("playing"), Num("d"));
                 break;
             case ("video", ContentKind.Player) when Str("id") != shown.ExpectedVideoId:
