@@ -2,6 +2,7 @@ using System;
 using System.Text.Json;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math.EC.Rfc8032;
 
 namespace Obnorix.Core.Security
 {
@@ -102,9 +103,6 @@ namespace Obnorix.Core.Security
         private static DateTimeOffset? Time(JsonElement e, string name)
             => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long t)
                 ? DateTimeOffset.FromUnixTimeSeconds(t) : null;
-
-        /// <summary>Ed25519 signature size, namespaced so the call site reads as policy.</summary>
-        private static class Ed25519 { public const int SignatureSize = 64; }
     }
 
     /// <summary>base64url without padding (RFC 4648 §5) — JWT's alphabet.</summary>
