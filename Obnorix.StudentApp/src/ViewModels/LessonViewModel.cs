@@ -41,7 +41,7 @@ public sealed partial class LessonViewModel : ObservableObject
     [ObservableProperty] private bool _isInteractive;
     [ObservableProperty] private bool _passed;
     [ObservableProperty] private double? _score;
-    [ObservableProperty] private double _requiredRatio = 0.9;
+    [ObservableProperty] private double _requiredRatio = WatchTracker.DefaultRequiredRatio;
     [ObservableProperty] private string? _summary;
     [ObservableProperty] private TutorViewModel? _tutor;
     [ObservableProperty] private bool _showTutor;
