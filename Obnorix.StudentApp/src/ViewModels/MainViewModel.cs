@@ -39,13 +39,13 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _statusText = "";
     [ObservableProperty] private string _studentName = "";
 
-    public async System.Threading.Tasks.Task StartAsync()
+    public async Task StartAsync()
     {
         await PollAsync();
         _poll.Start();
     }
 
-    private async System.Threading.Tasks.Task PollAsync()
+    private async Task PollAsync()
     {
         LockState? state;
         // Only transport-type failures count as the service being down; any other exception
@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : ObservableObject
         CurrentPage = new ResultViewModel(this, result, unlock);
 
     /// <summary>Re-reads lock state; used after an exam may have unlocked the device.</summary>
-    public async System.Threading.Tasks.Task RefreshLockAsync()
+    public async Task RefreshLockAsync()
     {
         try
         {
